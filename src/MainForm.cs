@@ -207,7 +207,7 @@ namespace ElriVex {
                 int firstQuote = content.IndexOf('"', keyIdx + 11);
                 if (firstQuote < 0) { return null; }
                 int secondQuote = content.IndexOf('"', firstQuote + 1);
-                while (secondQuote > 0 && content[secondQuote - 1] == '\\') {
+                while (secondQuote > 0 && (secondQuote - content.Substring(0, secondQuote).TrimEnd('\\').Length) % 2 == 1) {
                     secondQuote = content.IndexOf('"', secondQuote + 1);
                 }
                 if (secondQuote < 0) { return null; }
@@ -309,7 +309,7 @@ namespace ElriVex {
                 ProcessStartInfo psi = new ProcessStartInfo("netsh", "advfirewall firewall show rule name=\"Lanlador\"");
                 psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
                 Process p = Process.Start(psi);
-                p.WaitForExit(2000);
+                p.WaitForExit();
                 if (p.ExitCode != 0) {
                     Process wait = Process.Start(new ProcessStartInfo("cmd.exe", "/c netsh advfirewall firewall add rule name=\"Lanlador\" dir=in action=allow protocol=TCP localport=8083-8090 profile=any & netsh advfirewall firewall add rule name=\"Lanlador.mDNS\" dir=in action=allow protocol=UDP localport=5353 profile=any") {
                         Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = true
@@ -411,10 +411,12 @@ namespace ElriVex {
                     psi.EnvironmentVariables["LANLADOR_AUTO_ONLINE"] = "1";
                     serverProc = Process.Start(psi);
 
+                    bool answered = false;
                     for (int i = 0; i < 25; i++) {
                         Thread.Sleep(300);
-                        if (IsAlreadyRunning()) { break; }
+                        if (IsAlreadyRunning()) { answered = true; break; }
                     }
+                    if (!answered) { throw new Exception("The receiver did not start. Please try again."); }
 
                     this.Invoke(new Action(() => {
                         SetRunningState();

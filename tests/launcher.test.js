@@ -5,6 +5,7 @@ const { describe, test, before, after, afterEach } = require('node:test');
 const assert = require('node:assert');
 const { spawn, execFileSync } = require('node:child_process');
 const fs = require('node:fs');
+const http = require('node:http');
 const os = require('node:os');
 const path = require('node:path');
 
@@ -111,6 +112,9 @@ describe('a saved folder, started, closed and launched again', () => {
   });
 
   test('closing the window stops the receiver that the launcher started', async () => {
+    // Lets the launcher's own wait for its receiver end first: under Mono, a request that the
+    // receiver's stop cuts off never returns, and the launcher would not exit.
+    await sleep(1000);
     await closeLauncher(launcher);
     await waitFor(async () => !(await info()), 'the receiver to stop');
   });
@@ -137,6 +141,23 @@ describe('one launch each', () => {
     await dismissMessage(/Cannot write to folder: /);
     await closeLauncher(launcher);
     assert.equal(await info(), null);
+  });
+
+  test('a receiver that never answers is not shown as running, and Start tries it again', async () => {
+    const box = sandbox({});
+    let probes = 0;
+    let lastProbe = 0;
+    const holders = [8083, 8084, 8085, 8086, 8087, 8088].map((port) => http.createServer((req, res) => {
+      if (port === 8083) { probes++; lastProbe = Date.now(); }
+      res.writeHead(404);
+      res.end();
+    }).listen(port));
+    await launch(box);
+    click(controls.start);
+    await waitFor(() => probes > 2 && Date.now() - lastProbe > 1500, 'the launcher to stop waiting for its receiver');
+    await Promise.all(holders.map((server) => new Promise((resolve) => { server.closeAllConnections(); server.close(resolve); })));
+    const started = await waitFor(async () => { click(controls.start); await sleep(1000); return info(); }, 'the receiver');
+    assert.equal(started.rootPath, box.backup);
   });
 
   test('a receiver already answering is used: no second one starts, and it outlives the launcher', async () => {
