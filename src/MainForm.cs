@@ -290,11 +290,11 @@ namespace ElriVex {
         bool IsAlreadyRunning() {
             for (int port = 8083; port <= 8088; port++) {
                 try {
-                    System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(
                         "http://127.0.0.1:" + port + "/api/v2/info");
                     req.Timeout = 700;
-                    using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse()) {
-                        if (resp.StatusCode == System.Net.HttpStatusCode.OK) {
+                    using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
+                        if (resp.StatusCode == HttpStatusCode.OK) {
                             activePort = port;
                             return true;
                         }
