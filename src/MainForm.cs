@@ -311,10 +311,10 @@ namespace ElriVex {
                 Process p = Process.Start(psi);
                 p.WaitForExit();
                 if (p.ExitCode != 0) {
-                    Process wait = Process.Start(new ProcessStartInfo("cmd.exe", "/c netsh advfirewall firewall add rule name=\"Lanlador\" dir=in action=allow protocol=TCP localport=8083-8090 profile=any & netsh advfirewall firewall add rule name=\"Lanlador.mDNS\" dir=in action=allow protocol=UDP localport=5353 profile=any") {
+                    Process addRules = Process.Start(new ProcessStartInfo("cmd.exe", "/c netsh advfirewall firewall add rule name=\"Lanlador\" dir=in action=allow protocol=TCP localport=8083-8090 profile=any & netsh advfirewall firewall add rule name=\"Lanlador.mDNS\" dir=in action=allow protocol=UDP localport=5353 profile=any") {
                         Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = true
                     });
-                    if (wait != null) { wait.WaitForExit(8000); }
+                    if (addRules != null) { addRules.WaitForExit(8000); }
                 }
             } catch {}
         }
