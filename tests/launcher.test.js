@@ -27,7 +27,7 @@ async function waitFor(check, what, ms = 20000) {
 }
 
 function xdotool(...args) { return execFileSync('xdotool', args.map(String)).toString(); }
-function windows(name) { try { return xdotool('search', '--name', name).split('\n').filter(Boolean); } catch { return []; } }
+function windows(name) { try { return xdotool('search', '--onlyvisible', '--name', name).split('\n').filter(Boolean); } catch { return []; } }
 function click([x, y]) { xdotool('mousemove', '--window', windows(mainWindow)[0], x, y, 'click', 1); }
 
 async function info(port = 8083) {
@@ -81,6 +81,7 @@ async function dismissMessage(pattern) {
 }
 
 function typeFolder(text) {
+  xdotool('windowactivate', '--sync', windows(mainWindow)[0]);
   click(controls.folderBox);
   xdotool('key', 'ctrl+a', 'BackSpace');
   if (text) { xdotool('type', '--delay', 5, text); }
